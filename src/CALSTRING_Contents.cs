@@ -170,6 +170,26 @@ namespace ValneRia
 
         #region "Implementation of IDTExtensibility2 interface"
 
+        public void OnConnection(object application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom, CALSTRING addIn)
+        {
+            xlApp = (Microsoft.Office.Interop.Excel.Application)application;
+            AddInInstance = (COMAddIn)AddInInst;
+            addInObject = addIn;
+
+            languageSettings = xlApp.LanguageSettings;
+            LanguageID_UI = languageSettings.get_LanguageID(MsoAppLanguageID.msoLanguageIDUI);
+
+            CreateResourceUtil();
+            CreateXlDotNetTools();
+            CreateLicenseControl();
+            CreateRibbonSetting();
+            CreateUnmanageAddInFuncSetting();
+
+            ActivateAddIn(false);
+
+            return;
+        }
+
         public void OnAddInsUpdate(ref Array custom)
         {
 
