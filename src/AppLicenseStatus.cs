@@ -31,14 +31,13 @@ namespace ValneRia
             ULIC ulic = GetULIC();
             if (ulic != ULIC.ULIC_CONSISTENCY_OK && InvokeByUser)
             {
-                ulic = ShowLicenseRegistryWindow();
+                ulic = ShowLicenseRegistryWindow(ulic);
             }
             return ulic;
         }
 
-        private ULIC ShowLicenseRegistryWindow()
+        private ULIC ShowLicenseRegistryWindow(ULIC ulic)
         {
-            ULIC ulic = GetULIC();
             ResourceUtil resourceUtil = CALSTRING_Contents.resourceUtil;
             TextBox keyBox = new() { Location = new(12, 88), Width = 360 };
 
