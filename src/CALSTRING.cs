@@ -78,7 +78,7 @@ namespace ValneRia
         /// </summary>
         private static Dictionary<string, Assembly> loadedAssemblies = new Dictionary<string, Assembly>();
         internal static Type thisType = null;//本クラスの型を取得　※クラスの読込時点で不明なので注意！        
-        private bool loading;
+        private static readonly object loading = new object();
 
         //コンストラクタでアセンブリローダを登録し読み込みイベントに働きかけるデリゲートを作成
         public CALSTRING()
@@ -96,14 +96,9 @@ namespace ValneRia
         private Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
 
-            // Serialises resolve requests, since loading one embedded assembly can raise further
-            // AssemblyResolve events; the flag is per instance and the wait loop polls every 50
-            // ms.
-            while (loading)
-            {
-                System.Threading.Thread.Sleep(50); // loop until finished loading.
-            }
-            loading = true;
+            // Serialises resolve requests across threads and instances, since they share the static
+            // cache; the lock is re-entrant, so a resolve raised again on the same thread goes on.
+            Monitor.Enter(loading);
 
             try
             {
@@ -174,9 +169,9 @@ namespace ValneRia
             }
             finally
             {
-                // Cleared in finally so that a throw from Assembly.Load or a name parse does not
-                // leave later resolve calls spinning forever.
-                loading = false;
+                // Released in finally so that a throw from Assembly.Load or a name parse does not
+                // leave later resolve calls waiting forever.
+                Monitor.Exit(loading);
             }
         }
 
@@ -187,16 +182,15 @@ namespace ValneRia
         {
             string asmnameA = new AssemblyName(assemblyFullNameA).Name;
             Version versionA = new AssemblyName(assemblyFullNameA).Version;
-            // GetPublicKeyToken can return null for a name without a token, and
-            // BitConverter.ToString then throws, so this method expects fully qualified names on
-            // both sides.
-            string tokenA = BitConverter.ToString(new AssemblyName(assemblyFullNameA).GetPublicKeyToken()).Replace("-", "");
+            // GetPublicKeyToken returns null for a name without a token, and Version is null for a
+            // name without a version: both are taken as no match rather than thrown on.
+            string tokenA = BitConverter.ToString(new AssemblyName(assemblyFullNameA).GetPublicKeyToken() ?? new byte[0]).Replace("-", "");
 
             string asmnameB = new AssemblyName(assemblyFullNameB).Name;
             Version versionB = new AssemblyName(assemblyFullNameB).Version;
-            string tokenB = BitConverter.ToString(new AssemblyName(assemblyFullNameB).GetPublicKeyToken()).Replace("-", "");
+            string tokenB = BitConverter.ToString(new AssemblyName(assemblyFullNameB).GetPublicKeyToken() ?? new byte[0]).Replace("-", "");
 
-            if (asmnameA == asmnameB && versionA.CompareTo(versionB) == 0 && tokenA == tokenB)
+            if (asmnameA == asmnameB && versionA?.CompareTo(versionB) == 0 && tokenA == tokenB)
             {
                 return true;
             }
@@ -212,20 +206,20 @@ namespace ValneRia
             Version versionA = new AssemblyName(requestAssemblyFullName).Version;
             // Tokens are lower-cased here because the binding list stores them in lower case;
             // isMatchAssembly compares raw upper-case hex on both sides instead.
-            string tokenA = BitConverter.ToString(new AssemblyName(requestAssemblyFullName).GetPublicKeyToken()).Replace("-", "").ToLower();
+            string tokenA = BitConverter.ToString(new AssemblyName(requestAssemblyFullName).GetPublicKeyToken() ?? new byte[0]).Replace("-", "").ToLower();
 
 
             string asmnameB = new AssemblyName(loadedAssemblyFullName).Name;
             Version versionB = new AssemblyName(loadedAssemblyFullName).Version;
-            string tokenB = BitConverter.ToString(new AssemblyName(loadedAssemblyFullName).GetPublicKeyToken()).Replace("-", "").ToLower();
+            string tokenB = BitConverter.ToString(new AssemblyName(loadedAssemblyFullName).GetPublicKeyToken() ?? new byte[0]).Replace("-", "").ToLower();
 
 
             foreach (DllBinding binding in dllBindingList)
             {
                 if (binding.dllName == asmnameA &&
                     binding.dllPublicKeyToken == tokenA &&
-                    versionA.CompareTo(binding.dllVerMin) >= 0 &&
-                    versionA.CompareTo(binding.dllVerMax) <= 0 &&
+                    versionA?.CompareTo(binding.dllVerMin) >= 0 &&
+                    versionA?.CompareTo(binding.dllVerMax) <= 0 &&
                     binding.dllName == asmnameB &&
                     binding.dllVerRedirect.CompareTo(versionB) == 0 &&
                     binding.dllPublicKeyToken == tokenB)
@@ -242,8 +236,9 @@ namespace ValneRia
         /// <param name="disposing">&lt;c&gt;True&lt;/c&gt; if Object is disposing ; Otherwise &lt;c&gt;false&lt;/c&gt;.</param>
         protected virtual void Dispose(Boolean disposing)
         {
-            // Only sets the flag; there are no resources to release, and the finaliser path calls
-            // the same method.
+            // Lets the resolver go, so that the AppDomain no longer keeps this instance and a new
+            // instance does not stack a second handler; the finaliser path calls the same method.
+            AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             Isdisposed = true;
         }
 

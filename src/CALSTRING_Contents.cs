@@ -552,31 +552,36 @@ namespace ValneRia
                 var columns = xlra.Columns;
 
                 string formula = "";
-                foreach (Microsoft.Office.Interop.Excel.Range xlcell in xlra)
+                try
                 {
-                    try
+                    foreach (Microsoft.Office.Interop.Excel.Range xlcell in xlra)
                     {
-                        formula = ((dynamic)xlcell).Formula2;
-                        if (formula.Contains("CALSTRINGASIN"))
+                        try
                         {
-                            xlcell.Value2 = formula;
+                            formula = ((dynamic)xlcell).Formula2;
+                            if (formula.Contains("CALSTRINGASIN"))
+                            {
+                                xlcell.Value2 = formula;
+                            }
                         }
-                    }
-                    catch(Exception)
-                    {
-                        formula = xlcell.Formula;
-                        if (formula.Contains("CALSTRINGASIN"))
+                        catch(Exception)
                         {
-                            xlcell.Value = formula;
+                            formula = xlcell.Formula;
+                            if (formula.Contains("CALSTRINGASIN"))
+                            {
+                                xlcell.Value = formula;
+                            }
                         }
-                    }
 
+                    }
                 }
+                finally
+                {
+                    Xl_DotNetTools.ReleaseOfficeObject(xlws);
+                    Xl_DotNetTools.ReleaseOfficeObject(xlra);
 
-                Xl_DotNetTools.ReleaseOfficeObject(xlws);
-                Xl_DotNetTools.ReleaseOfficeObject(xlra);
-
-                setAutoFillAsinExp?.Invoke(false);
+                    setAutoFillAsinExp?.Invoke(false);
+                }
             }
 
             Xl_DotNetTools.ReleaseOfficeObject(activeSheet);
