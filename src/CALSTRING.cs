@@ -104,7 +104,7 @@ namespace ValneRia
             {
                 // Only the simple name is used to find the file; version and token are checked
                 // after loading.
-                string assemblyFileName = new System.Reflection.AssemblyName(args.Name).Name + ".dll";
+                string assemblyFileName = new AssemblyName(args.Name).Name + ".dll";
 
                 if (assembly == null)
                 {

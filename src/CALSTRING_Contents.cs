@@ -10,9 +10,6 @@ using System.Runtime.InteropServices;
 
 namespace ValneRia
 {
-#pragma warning disable IDE1006
-    #pragma warning restore IDE1006
-
 
 
     // ☆Add-inのプロジェクトの元になっている雛形の解説: http://www.atmarkit.co.jp/fdotnet/dotnettips/1034adinoverview/1034adinoverview.html
@@ -455,7 +452,7 @@ namespace ValneRia
         public bool CALSTRING_AsinExpToggle_visible(IRibbonControl control)
         {
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return LicenseCheck(control) ? true : false;
+            return LicenseCheck(control);
         }
 
         public bool CALSTRING_AsinExp_visible(IRibbonControl control)
@@ -548,8 +545,6 @@ namespace ValneRia
 
                 var xlws = activeSheet as Microsoft.Office.Interop.Excel.Worksheet;
                 var xlra = xlws!.UsedRange;
-                var rows = xlra.Rows;
-                var columns = xlra.Columns;
 
                 string formula = "";
                 try
