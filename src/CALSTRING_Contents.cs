@@ -126,7 +126,7 @@ namespace ValneRia
             return;
         }
 
-        internal delegate void SetAutoFillAsinExp(bool dontshow);
+        internal delegate void SetAutoFillAsinExp(bool autoFill);
         private UnManagedDll autoFillUmDll = null;
 
         private SetAutoFillAsinExp? setAutoFillAsinExp = null;
@@ -224,7 +224,7 @@ namespace ValneRia
             return;
         }
 
-        Microsoft.Office.Interop.Excel.AddIn? FindRegisterdAddIn(Microsoft.Office.Interop.Excel.AddIns xlAddIns, string xllName)
+        Microsoft.Office.Interop.Excel.AddIn? FindRegisteredAddIn(Microsoft.Office.Interop.Excel.AddIns xlAddIns, string xllName)
         {
             Microsoft.Office.Interop.Excel.AddIn? rtnaddin = null;
             foreach (Microsoft.Office.Interop.Excel.AddIn addin in xlAddIns)
@@ -264,10 +264,10 @@ namespace ValneRia
                 Microsoft.Office.Interop.Excel.AddIns xlAddIns = xlApp.AddIns;
                 try
                 {
-                    xll = xll ?? FindRegisterdAddIn(xlAddIns, XllName);
+                    xll = xll ?? FindRegisteredAddIn(xlAddIns, XllName);
                     if (xll == null)
                     {
-                        string xllpath = resourceUtil.GetDirectlyPath() + @"\Resources\" + XllName;
+                        string xllpath = resourceUtil.GetDirectoryPath() + @"\Resources\" + XllName;
                         if (!File.Exists(xllpath))
                         {
                             throw new FileNotFoundException(null, XllName);
@@ -285,7 +285,7 @@ namespace ValneRia
                     {
                         Text = xl_DotNetTools.LoadFailMessage("title")
                     };
-                    win.Label.Text = resourceUtil.GetDirectlyPath() + "\r\n" + xl_DotNetTools.LoadFailMessage("message") + "\r\n" + e.Message;
+                    win.Label.Text = resourceUtil.GetDirectoryPath() + "\r\n" + xl_DotNetTools.LoadFailMessage("message") + "\r\n" + e.Message;
                     win.Cancel_Btn.Visible = false;
                     win.ShowDialog();
                     win.Dispose();
@@ -488,7 +488,7 @@ namespace ValneRia
         public void CALSTRING_AsinExp_click(IRibbonControl control)
         {
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            FillTheAssinmentExpression();
+            FillTheAssignmentExpression();
         }
 
 
@@ -536,7 +536,7 @@ namespace ValneRia
 
 
 
-        public void FillTheAssinmentExpression()
+        public void FillTheAssignmentExpression()
         {
             var activeSheet = xlApp.ActiveSheet;
             if ((int)activeSheet.Type == (int)Microsoft.Office.Interop.Excel.XlSheetType.xlWorksheet)

@@ -23,7 +23,7 @@ namespace ValneRia
         /// <summary>
         /// アドインの DLL があるフォルダ
         /// </summary>
-        internal string GetDirectlyPath()
+        internal string GetDirectoryPath()
         {
             return Path.GetDirectoryName(type.Assembly.Location);
         }
